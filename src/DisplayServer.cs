@@ -1,0 +1,9 @@
+namespace Avalonia.Telemetry;
+
+internal enum DisplayServer
+{
+    None,
+    Other,
+    Wayland,
+    X11
+}
