@@ -67,10 +67,10 @@ internal static class MacUtil
     {
         // A zero result means no match. A found service is released at once, since only its
         // existence matters.
-        var port = IOServiceGetMatchingService(0, IOServiceMatching(className));
-        if (port == 0)
+        var service = IOServiceGetMatchingService(0, IOServiceMatching(className));
+        if (service == 0)
             return false;
-        IOObjectRelease(port);
+        IOObjectRelease(service);
         return true;
     }
 
