@@ -66,9 +66,7 @@ namespace Avalonia.Telemetry
         {
             // GlobalMemoryStatusEx requires dwLength to be set to the struct size before the call.
             var status = new MEMORYSTATUSEX { dwLength = (uint)sizeof(MEMORYSTATUSEX) };
-            var ok = PInvoke.GlobalMemoryStatusEx(ref status);
-
-            return ok ? (long)status.ullTotalPhys : null;
+            return PInvoke.GlobalMemoryStatusEx(ref status) ? (long)status.ullTotalPhys : null;
         }
 
         private static readonly char[] FieldSeparators = { ' ', '\t' };

@@ -93,8 +93,7 @@ namespace Avalonia.Telemetry
         private static IEnumerable<string[]> LoadLicenceProducts(string? ticketsPath, string[] environmentKeys)
         {
             var now = DateTimeOffset.UtcNow;
-            IEnumerable<string> keys = LoadTicketKeys(ticketsPath);
-            foreach (var key in keys.Concat(environmentKeys.Select(key => SdkKey(key, ticketsPath))
+            foreach (var key in LoadTicketKeys(ticketsPath).Concat(environmentKeys.Select(key => SdkKey(key, ticketsPath))
                          .OfType<string>()))
             {
                 string[]? products = null;

@@ -76,7 +76,7 @@ internal static class MachineKindHelper
         // CPU hypervisor flag does instead. A null flag (always the case on Windows) counts as
         // virtualized.
         var virtualized = !metal && (
-            (!fields.Any(f => StartsWith(f, GooglePrefix)) ? IsHyperV(vendor, product) || StartsWithAny(fields, HypervisorPrefixes) : cpuHypervisor != false));
+            !fields.Any(f => StartsWith(f, GooglePrefix)) ? IsHyperV(vendor, product) || StartsWithAny(fields, HypervisorPrefixes) : cpuHypervisor != false);
         // Virtualized adds 45. A cloud machine that is not virtualized, such as EC2 metal, adds
         // nothing. Anything else subtracts 25.
         vm.Add(virtualized ? Strong : cloud ? 0 : -Weak);

@@ -10,7 +10,6 @@ internal static class TelemetryWriter
         // same file.
         var fileName = Path.Combine(Common.AppDataFolder, $"avalonia_telemetry_{telemetryPayload.RecordId}.json");
 
-        var ev = telemetryPayload.ToEvent();
-        AtomicFile.TryCreate(fileName, ev.WriteTo);
+        AtomicFile.TryCreate(fileName, telemetryPayload.ToEvent().WriteTo);
     }
 }
